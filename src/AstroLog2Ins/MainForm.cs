@@ -209,7 +209,7 @@ namespace AstroLog2Ins
 					{
 						return;
 					}
-					StreamWriter unistal=new StreamWriter(filename=folderBox.Text+@"\uninstal.dat",true);
+					StreamWriter uninstal=new StreamWriter(filename=folderBox.Text+@"\uninstal.dat",true);
 					ResourceManager manager = new ResourceManager("AstroLog2Ins.MainForm", Assembly.GetExecutingAssembly());
 					if(File.Exists(filename=folderBox.Text+@"\AstroLog.exe"))
 					{
@@ -221,8 +221,8 @@ namespace AstroLog2Ins
 						byte[] array=(byte[]) manager.GetObject("AstroLog2Rel");
 						output.Write(array,0,(int)array.Length);
 					}
-					unistal.WriteLine("F?"+folderBox.Text+@"\AstroLog.exe");
-					unistal.Flush();
+					uninstal.WriteLine("F?"+folderBox.Text+@"\AstroLog.exe");
+					uninstal.Flush();
 					if(!File.Exists(filename=folderBox.Text+@"\uninst.exe"))
 						using(FileStream output = new FileStream(folderBox.Text+@"\uninst.exe", FileMode.OpenOrCreate))
 						{
@@ -236,20 +236,20 @@ namespace AstroLog2Ins
 							output.Write(array,0,(int)array.Length);
 						}
 					CreateLink(folderBox.Text+@"\AstroLog.exe",Environment.GetFolderPath(Environment.SpecialFolder.Personal),"AstroLog 2.0",filename=Environment.GetFolderPath(Environment.SpecialFolder.Programs)+@"\"+groupBox.Text+@"\AstroLog.lnk");
-					unistal.WriteLine("F?"+Environment.GetFolderPath(Environment.SpecialFolder.Programs)+@"\"+groupBox.Text+@"\AstroLog.lnk");
-					unistal.Flush();
+					uninstal.WriteLine("F?"+Environment.GetFolderPath(Environment.SpecialFolder.Programs)+@"\"+groupBox.Text+@"\AstroLog.lnk");
+					uninstal.Flush();
 					CreateLink(folderBox.Text+@"\uninst.exe",Environment.GetFolderPath(Environment.SpecialFolder.Personal),"AstroLog Uninstaller",filename=Environment.GetFolderPath(Environment.SpecialFolder.Programs)+@"\"+groupBox.Text+@"\Удалить AstroLog.lnk");
-					unistal.WriteLine("F?"+Environment.GetFolderPath(Environment.SpecialFolder.Programs)+@"\"+groupBox.Text+@"\Удалить AstroLog.lnk");
-					unistal.Flush();
+					uninstal.WriteLine("F?"+Environment.GetFolderPath(Environment.SpecialFolder.Programs)+@"\"+groupBox.Text+@"\Удалить AstroLog.lnk");
+					uninstal.Flush();
 					if(autoStarter.Checked)
 					{
 						CreateLink(folderBox.Text+@"\AstroLog.exe",Environment.GetFolderPath(Environment.SpecialFolder.Personal),"AstroLog 2.0",filename=Environment.GetFolderPath(Environment.SpecialFolder.Startup)+@"\AstroLog.lnk");
-						unistal.WriteLine("F?"+Environment.GetFolderPath(Environment.SpecialFolder.Startup)+@"\AstroLog.lnk");
-						unistal.Flush();
+						uninstal.WriteLine("F?"+Environment.GetFolderPath(Environment.SpecialFolder.Startup)+@"\AstroLog.lnk");
+						uninstal.Flush();
 					}
 					else if(File.Exists(filename=Environment.GetFolderPath(Environment.SpecialFolder.Startup)+@"\AstroLog.lnk"))
 						File.Delete(Environment.GetFolderPath(Environment.SpecialFolder.Startup)+@"\AstroLog.lnk");
-					unistal.Close();
+					uninstal.Close();
 					filename="";
 					//Extention
 					//.astro
