@@ -219,7 +219,7 @@ namespace AstroLog2Ins
 					using(FileStream output = new FileStream(folderBox.Text+@"\AstroLog.exe", FileMode.Create))
 					{
 						byte[] array=(byte[]) manager.GetObject("AstroLog2Rel");
-						output.Write(array,0,(int)array.Length);
+						output.Write(array,0,array.Length);
 					}
 					uninstal.WriteLine("F?"+folderBox.Text+@"\AstroLog.exe");
 					uninstal.Flush();
@@ -227,13 +227,13 @@ namespace AstroLog2Ins
 						using(FileStream output = new FileStream(folderBox.Text+@"\uninst.exe", FileMode.OpenOrCreate))
 						{
 							byte[] array=(byte[]) manager.GetObject("Unins");
-							output.Write(array,0,(int)array.Length);
+							output.Write(array,0,array.Length);
 						}
 					if(!File.Exists(filename=Environment.GetFolderPath(Environment.SpecialFolder.Personal)+@"\Закладки.astro"))
 						using(FileStream output = new FileStream(Environment.GetFolderPath(Environment.SpecialFolder.Personal)+@"\Закладки.astro", FileMode.Create))
 						{
 							byte[] array=(byte[]) manager.GetObject("Закладки");
-							output.Write(array,0,(int)array.Length);
+							output.Write(array,0,array.Length);
 						}
 					CreateLink(folderBox.Text+@"\AstroLog.exe",Environment.GetFolderPath(Environment.SpecialFolder.Personal),"AstroLog 2.0",filename=Environment.GetFolderPath(Environment.SpecialFolder.Programs)+@"\"+groupBox.Text+@"\AstroLog.lnk");
 					uninstal.WriteLine("F?"+Environment.GetFolderPath(Environment.SpecialFolder.Programs)+@"\"+groupBox.Text+@"\AstroLog.lnk");
