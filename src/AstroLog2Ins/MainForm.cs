@@ -371,8 +371,7 @@ namespace AstroLog2Ins
 
 		private bool CreateLink(string filePath, string workingDirectory, string description, string shortcutPath)
 		{
-			ShellLink shellLink = new ShellLink();
-			IShellLink link = (IShellLink)shellLink;
+			IShellLink link = (IShellLink)new ShellLink();
 
 			link.SetPath(filePath);
 			link.SetWorkingDirectory(workingDirectory);
